@@ -73,9 +73,11 @@ namespace UnityEngine
             if (!asset) Engine.Objects.Add(this);
         }
 
-        public T AddComponent<T>() where T : Component
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type componentType)
         {
-            var c = (T)Activator.CreateInstance(typeof(T), true);
+            var c = (Component)Activator.CreateInstance(componentType, true);
             c.gameObject = this;
             components.Add(c);
             if (c is MonoBehaviour mb)
