@@ -31,10 +31,9 @@ namespace UnityEngine
         public AudioClip clip { get; set; }
         public bool loop { get; set; }
         public float volume { get; set; } = 1f;
-        public bool isPlaying { get; private set; }
 
-        public void Play() { isPlaying = clip != null; Played.Add($"Play {clip?.name} loop={loop} on {name}"); }
-        public void Stop() => isPlaying = false;
+        public void Play() { Played.Add($"Play {clip?.name} loop={loop} on {name}"); }
+        public void Stop() { }
         public void PlayOneShot(AudioClip clip) => Played.Add($"PlayOneShot {clip.name} on {name}");
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) => Played.Add($"PlayClipAtPoint {clip.name} at {position}");
     }

@@ -15,8 +15,6 @@ namespace UnityEngine
     {
         public Vector3 point { get; internal set; }
         public Vector3 normal { get; internal set; }
-        public float distance { get; internal set; }
-        public Collider collider { get; internal set; }
     }
 
     public class Rigidbody : Component
@@ -118,7 +116,7 @@ namespace UnityEngine
                 found = true;
                 var n = new float[3];
                 n[axis] = dir[axis] > 0 ? -1f : 1f;
-                hitInfo = new RaycastHit { point = origin + d * tNear, normal = new Vector3(n[0], n[1], n[2]), distance = tNear, collider = c };
+                hitInfo = new RaycastHit { point = origin + d * tNear, normal = new Vector3(n[0], n[1], n[2]) };
             }
             return found;
         }

@@ -16,9 +16,8 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        public Shader shader { get; }
         public Color color { get; set; } = new Color(1f, 1f, 1f);
-        public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
+        public Material(Shader shader) => name = shader?.name ?? "";
     }
 
     public class Renderer : Component
