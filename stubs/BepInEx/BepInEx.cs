@@ -98,9 +98,10 @@ namespace BepInEx.Configuration
         }
     }
 
-    /// <summary>Reads "[Section]" headers and "Key = value" lines; a key that is absent keeps its default.</summary>
+    /// <summary>Reads "[Section]" headers and "Key = value" lines; a key that is absent, or a value that does not parse, keeps its default.</summary>
     public sealed class ConfigFile
     {
+        private static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
         public string ConfigFilePath { get; }
         public ConfigFile(string configPath) => ConfigFilePath = configPath;
 
@@ -108,7 +109,9 @@ namespace BepInEx.Configuration
         {
             var value = defaultValue;
             if (File.Exists(ConfigFilePath) && Read().TryGetValue(section + "." + key, out var text))
-                value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+                try { value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
+                catch (Exception e) when (e is FormatException or OverflowException)
+                { Log.LogWarning($"[{section}] {key}: cannot read \"{text}\" as {typeof(T).Name}; keeping the default {defaultValue}"); }
             return new ConfigEntry<T>(configDescription, value);
         }
 
