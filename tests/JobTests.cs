@@ -53,6 +53,11 @@ public class JobTests
         var create = Sent(PortalEventRouter.Ev.PortalCreate).Single();
         Assert.Equal(ReceiverGroup.Others, create.Receivers);
         Assert.Equal(portal.name, "AlranixPortal_" + ((object[])create.Payload)[0]);
+
+        // Single player with no connection and no room spawns as well.
+        Photon.Pun.PhotonNetwork.Disconnect();
+        Host.BuildLevel("Level");
+        Assert.True(Host.RunUntil(() => Portal() != null, 10));
     }
 
     [Fact]
@@ -101,6 +106,11 @@ public class JobTests
         player.transform.position = new Vector3(0f, 3000f, 0f);
         Engine.Frame();
         int before = ChatManager.SelfDestructions;
+        var otherPlayersAvatar = new GameObject("PlayerAvatar") { tag = "Player" };
+        otherPlayersAvatar.AddComponent<BoxCollider>();
+        otherPlayersAvatar.transform.position = hazards[0].transform.position;
+        Engine.Frame();
+        Assert.Equal(before, ChatManager.SelfDestructions);
         player.transform.position = hazards[0].transform.position + Vector3.down;
         Engine.Frame();
         Assert.True(ChatManager.SelfDestructions > before);
@@ -109,10 +119,21 @@ public class JobTests
     [Fact]
     public void Escape_ReachingTheExitEndsTheCurseAndReturnsThePlayerToThePortal()
     {
-        var player = EnterPortalOffline(out var portalPos);
-        player.transform.position = Host.Find("CursedMazeExitTrigger").transform.position + Vector3.down * 0.3f;
-        Assert.True(Host.RunUntil(() => Maze() == null, 5));
-        Near(portalPos, player.transform.position);
+        // Also with the real map hidden while inside: the local player keeps its collider.
+        try
+        {
+            foreach (var hideMap in new[] { false, true })
+            {
+                CursedBeetlejuice.CurseManager.hideRealMap = hideMap;
+                var player = EnterPortalOffline(out var portalPos);
+                Assert.Equal(!hideMap, Host.Find("Ground").GetComponent<Renderer>().enabled);
+                player.transform.position = Host.Find("CursedMazeExitTrigger").transform.position + Vector3.down * 0.3f;
+                Assert.True(Host.RunUntil(() => Maze() == null, 5));
+                Near(portalPos, player.transform.position);
+                Assert.True(Host.Find("Ground").GetComponent<Renderer>().enabled);
+            }
+        }
+        finally { CursedBeetlejuice.CurseManager.hideRealMap = false; }
     }
 
     [Fact]
@@ -128,12 +149,13 @@ public class JobTests
         Receive(PortalEventRouter.Ev.PortalCreate, create, 1);
         Assert.Equal(1, Count("AlranixPortal_old"));
 
-        // After leaving, the standing portal's id matches nothing: the enter sound plays at the point, not on it.
+        // After leaving, the standing portal's id matches nothing: walking into it lets no one in.
         Reset();
         var player = Host.BuildLevel("Level");
         Assert.True(Host.RunUntil(() => Portal() != null && AudioSource.Played.Count > 0, 10));
         Photon.Pun.PhotonNetwork.LeaveRoom();
-        Host.WalkUntil(player.transform, Portal().transform.position, () => AudioSource.Played.Count > 1);
-        Assert.StartsWith("PlayClipAtPoint PortalAudio_inside.ogg", AudioSource.Played.Last());
+        Host.WalkUntil(player.transform, Portal().transform.position, () => false);
+        Assert.Single(AudioSource.Played);
+        Assert.Null(Maze());
     }
 }

@@ -68,6 +68,7 @@ public class RuleTests
         Receive(PortalEventRouter.Ev.PortalEnter, Enter(2), 3, 0.1f);
         PhotonNetwork.NetworkingClient.DeliverEvent((byte)PortalEventRouter.Ev.PortalEnter, Enter(2), 2);
         Receive(PortalEventRouter.Ev.PortalEnter, Enter(4), 4, 0.5f);
+        Receive(PortalEventRouter.Ev.PortalEnter, Enter(4), 4);
 
         var curses = Sent(BeetleEventRouter.Ev.StartCurse);
         Assert.Equal(new[] { 2, 3 }, curses.Select(c => c.TargetActors.Single()));

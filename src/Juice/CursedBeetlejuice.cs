@@ -228,8 +228,8 @@ namespace Juice
             }
 
             /// <summary>
-            /// Fires for any collider tagged Player or named with Avatar; the kill is done through
-            /// ChatManager on this client.
+            /// Fires for a collider of the local player tagged Player or named with Avatar; the kill
+            /// is done through ChatManager on this client.
             /// </summary>
             internal class HazardKiller : MonoBehaviour
             {
@@ -237,7 +237,7 @@ namespace Juice
                 {
                     try
                     {
-                        if (other.CompareTag("Player") || other.name.Contains("Avatar", StringComparison.OrdinalIgnoreCase))
+                        if ((other.CompareTag("Player") || other.name.Contains("Avatar", StringComparison.OrdinalIgnoreCase)) && IsLocalPlayerObject(other.transform))
                         {
                             var chat = ChatManager.instance ?? UnityEngine.Object.FindObjectOfType<ChatManager>(true);
                             if (chat != null)
@@ -349,7 +349,7 @@ namespace Juice
 
             /// <summary>
             /// When no Map root is found, every renderer and collider in the scene is disabled
-            /// except the maze's own objects, matched by name.
+            /// except the maze's own objects, matched by name, and the local player's.
             /// </summary>
             private static void DisableMap()
             {
@@ -372,8 +372,8 @@ namespace Juice
                 }
                 else
                 {
-                    renderers = UnityEngine.Object.FindObjectsOfType<Renderer>(true).Where(r => !IsOurTempObject(r.gameObject));
-                    colliders = UnityEngine.Object.FindObjectsOfType<Collider>(true).Where(c => !IsOurTempObject(c.gameObject));
+                    renderers = UnityEngine.Object.FindObjectsOfType<Renderer>(true).Where(r => !IsOurTempObject(r.gameObject) && !IsLocalPlayerObject(r.transform));
+                    colliders = UnityEngine.Object.FindObjectsOfType<Collider>(true).Where(c => !IsOurTempObject(c.gameObject) && !IsLocalPlayerObject(c.transform));
                 }
 
                 // The original enabled states are recorded so RestoreMap puts back what was on
@@ -395,8 +395,8 @@ namespace Juice
             }
 
             /// <summary>
-            /// Name checks must match the names given in this file; ambience cubes are only caught
-            /// through the CursedMaze_ prefix of their parent.
+            /// Name checks must match the names given in this file; ambience cubes and exit portal
+            /// parts are caught through their parent.
             /// </summary>
             private static bool IsOurTempObject(GameObject go)
             {
@@ -409,7 +409,18 @@ namespace Juice
                 if (go.name == "CursedPortalFX") return true;
                 if (go.name == "CursedMaze_Ambience") return true;
                 if (go.name.StartsWith("CursedHazard_", StringComparison.Ordinal)) return true;
-                return false;
+                return go.transform.parent != null && IsOurTempObject(go.transform.parent.gameObject);
+            }
+
+            /// <summary>
+            /// True for the local player controller's object, its avatar and what lies under them.
+            /// </summary>
+            private static bool IsLocalPlayerObject(Transform t)
+            {
+                var pc = SafeGetLocalPlayerController();
+                if (pc == null) return false;
+                var avatar = AccessTools.Field(pc.GetType(), "playerAvatar")?.GetValue(pc) as Component;
+                return t.IsChildOf(pc.transform) || (avatar != null && t.IsChildOf(avatar.transform));
             }
 
             /// <summary>
@@ -723,11 +734,11 @@ namespace Juice
                         carved[next.x, next.y] = true;
                         carved[between.x, between.y] = true;
 
-                        // Pushing next and then current makes the walk continue from next, while
+                        // Pushing current and then next makes the walk continue from next, while
                         // current stays on the stack to try its other directions after
                         // backtracking.
-                        stack.Push(next);
                         stack.Push(current);
+                        stack.Push(next);
 
                         // Sign reduces the two-cell step to a unit direction, so it can be
                         // compared against the signs of candidate steps in BuildBiasedDirs.

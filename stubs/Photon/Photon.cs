@@ -146,6 +146,14 @@ namespace Photon.Pun
             return true;
         }
 
+        /// <summary>Leaves the room, if in one, and ends the connection, offline mode included.</summary>
+        public static void Disconnect()
+        {
+            LeaveRoom();
+            _connected = false;
+            OfflineMode = false;
+        }
+
         /// <summary>Reaches the local client's event targets at once when the receivers include it; what reaches other actors is recorded.</summary>
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
         {

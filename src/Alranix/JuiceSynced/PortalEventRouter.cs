@@ -100,8 +100,8 @@ namespace Alranix.JuiceSynced
             // Make sure the event callback is hooked
             EnsureCallbackHooked();
 
-            // If we're in a room and the host already generated the level, try spawn
-            if (PhotonNetwork.InRoom)
+            // In a room, or offline with no connection at all, try spawn
+            if (PhotonNetwork.InRoom || !PhotonNetwork.IsConnected)
                 TrySpawnIfRealLevel();
         }
 
@@ -517,6 +517,8 @@ namespace Alranix.JuiceSynced
             {
                 if (!HostStates.TryGetValue(id, out var st))
                 {
+                    // A portal that is closed or no longer tracked opens no new window.
+                    if (!Active.ContainsKey(id)) return;
                     // The seed is drawn once, on the first request for this id, so everyone let in
                     // through one portal gets the same StartCurse seed. Masking with 0x7fffffff
                     // keeps the tick value non-negative before the int cast.
