@@ -157,12 +157,11 @@ namespace Juice
                 trigger.Setup(() =>
                 {
                     BeetlejuiceSyncedPlugin.Log.LogInfo("[Cursed] Exit reached, asking host to end.");
-                    var eventCode = BeetleEventRouter.Ev.CursedEndRequest;
                     // Outside a room there is no master client, so the request is sent to All so
                     // it still reaches local handling.
                     var recv = PhotonNetwork.InRoom ? ReceiverGroup.MasterClient : ReceiverGroup.All;
                     // Sends -1 as the actor number when there is no local player.
-                    BeetleEventRouter.Raise(eventCode, PhotonNetwork.LocalPlayer?.ActorNumber ?? -1, recv);
+                    BeetleEventRouter.Raise(BeetleEventRouter.Ev.PlayerEscaped, PhotonNetwork.LocalPlayer?.ActorNumber ?? -1, recv);
                 });
 
                 // FX

@@ -65,7 +65,7 @@ namespace Alranix.JuiceSynced
         /// <summary>
         /// Codes stay below 200 because Photon reserves 200 and above for its own events.
         /// </summary>
-        public enum Ev : byte { StartCurse = 91, EndCurse = 92, PlayerEscaped = 93, ForceRestore = 94, CursedEndRequest = PlayerEscaped } // Custom event codes
+        public enum Ev : byte { StartCurse = 91, EndCurse = 92, PlayerEscaped = 93, ForceRestore = 94 } // Custom event codes
 
 
         /// <summary>
