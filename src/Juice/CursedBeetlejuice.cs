@@ -80,8 +80,7 @@ namespace Juice
 
             private static Material NewMat(params string[] preferred)
             {
-                var sh = SafeFindShader(preferred);
-                return new Material(sh);
+                return new Material(SafeFindShader(preferred));
             }
 
             private static IEnumerator StartCurseCoroutine(int seed, Vector3 centerFromHost)
@@ -217,7 +216,7 @@ namespace Juice
                     // The collider is a trigger so it kills through OnTriggerEnter instead of
                     // blocking movement.
                     var col = cube.GetComponent<Collider>(); col.isTrigger = true;
-                    var kill = cube.AddComponent<HazardKiller>();
+                    cube.AddComponent<HazardKiller>();
 
                     var mover = cube.AddComponent<HazardMover>();
                     mover.gen = gen;
@@ -312,7 +311,7 @@ namespace Juice
                     Vector2Int next = neighbors[rng.Next(neighbors.Count)];
                     targetDir = next - currentCell;
                     // The step time equals the travel time for one cell, e.g. 3 / 1.75 ≈ 1.7 s.
-                    moveTimer = (gen.CellSize / speed);
+                    moveTimer = gen.CellSize / speed;
                     previousCell = currentCell;
                     currentCell = next;
                 }
@@ -436,8 +435,7 @@ namespace Juice
                 var singletonProp = AccessTools.Property(pcType, "instance") ?? AccessTools.Property(pcType, "Instance");
                 var singleton2 = singletonProp?.GetValue(null, null) as Component;
                 if (singleton2 != null) return singleton2;
-                var any = UnityEngine.Object.FindObjectOfType(pcType) as Component;
-                return any!;
+                return UnityEngine.Object.FindObjectOfType(pcType) as Component;
             }
 
             private static void SafeTeleportLocalPlayer(Vector3 pos)
@@ -812,8 +810,7 @@ namespace Juice
                         var rend = wall.GetComponent<Renderer>();
                         if (rend != null)
                         {
-                            var shader = Shader.Find("Standard");
-                            rend.material = new Material(shader);
+                            rend.material = new Material(Shader.Find("Standard"));
                             rend.material.color = Color.black;
                             rend.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                             rend.receiveShadows = false;

@@ -44,8 +44,7 @@ namespace Juice
             if (!lr) return;
             // With the defaults, the width swings between 0.03 and 0.09, scaled by cellSize. A 2f
             // cellSize gives 0.06 to 0.18.
-            float w = (baseWidth + Mathf.Sin(Time.time * frequency) * amplitude) * cellSize;
-            lr.widthMultiplier = w;
+            lr.widthMultiplier = (baseWidth + Mathf.Sin(Time.time * frequency) * amplitude) * cellSize;
         }
     }
 

@@ -43,8 +43,8 @@ namespace Alranix.JuiceSynced
             go.hideFlags = HideFlags.DontSave;
 
             // Add routers
-            var beetleRouter = go.AddComponent<BeetleEventRouter>();
-            var portalRouter = go.AddComponent<PortalEventRouter>();
+            go.AddComponent<BeetleEventRouter>();
+            go.AddComponent<PortalEventRouter>();
             
 
             if (Juice.CursedHostRunner.Instance == null)

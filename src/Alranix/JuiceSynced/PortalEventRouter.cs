@@ -446,11 +446,10 @@ namespace Alranix.JuiceSynced
                     if (PortalAudioLoader.CloseClip != null)
                     {
                         src.PlayOneShot(PortalAudioLoader.CloseClip);
-                        float len = PortalAudioLoader.CloseClip.length;
                         // Destroy waits for the close clip's length plus 0.05s, so the sound on
                         // the portal's own source is not cut off.
                         if (Juice.CursedHostRunner.Instance != null)
-                            Juice.CursedHostRunner.Instance.StartCoroutine(_DelayedDestroy(id, len + 0.05f));
+                            Juice.CursedHostRunner.Instance.StartCoroutine(_DelayedDestroy(id, PortalAudioLoader.CloseClip.length + 0.05f));
                         else
                             UnityEngine.Object.Destroy(go);
                     }
@@ -784,8 +783,7 @@ namespace Alranix.JuiceSynced
                 if (_cachedPortal != null) return _cachedPortal;
                 if (_bundle == null)
                 {
-                    var asm = typeof(global::Alranix.JuiceSynced.BeetlejuiceSyncedPlugin).Assembly;
-                    var dllDir = Path.GetDirectoryName(asm.Location);
+                    var dllDir = Path.GetDirectoryName(typeof(BeetlejuiceSyncedPlugin).Assembly.Location);
                     var flat = Path.Combine(dllDir, "portalbundle");
                     var nested = Path.Combine(dllDir, "Alranix", "portalbundle");
                     // The flat path wins. The nested path is checked only when the flat one is
@@ -870,8 +868,7 @@ namespace Alranix.JuiceSynced
             string url = "file:///" + fullPath.Replace("\\", "/");
             using (var req = UnityWebRequestMultimedia.GetAudioClip(url, AudioType.OGGVORBIS))
             {
-                var operation = req.SendWebRequest();
-                yield return operation;
+                yield return req.SendWebRequest();
 
                 if (req.isNetworkError || req.isHttpError)
                 {
