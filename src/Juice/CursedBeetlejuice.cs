@@ -34,10 +34,10 @@ namespace Juice
 
             private static bool active = false;
             private static Vector3 savedPlayerPos = Vector3.zero;
-            private static GameObject mazeParent = null!;
-            private static GameObject exitTriggerObj = null!;
-            private static GameObject exitFxObj = null!;
-            private static GameObject ambienceParent = null!;
+            private static GameObject mazeParent = null;
+            private static GameObject exitTriggerObj = null;
+            private static GameObject exitFxObj = null;
+            private static GameObject ambienceParent = null;
 
             /// <summary>
             /// A second start while a maze is up is dropped, so one seed and one saved position are
@@ -336,13 +336,13 @@ namespace Juice
             private static void CleanupMaze()
             {
                 if (exitTriggerObj) UnityEngine.Object.Destroy(exitTriggerObj);
-                exitTriggerObj = null!;
+                exitTriggerObj = null;
                 if (exitFxObj) UnityEngine.Object.Destroy(exitFxObj);
-                exitFxObj = null!;
+                exitFxObj = null;
                 if (ambienceParent) UnityEngine.Object.Destroy(ambienceParent);
-                ambienceParent = null!;
+                ambienceParent = null;
                 if (mazeParent) UnityEngine.Object.Destroy(mazeParent);
-                mazeParent = null!;
+                mazeParent = null;
             }
 
             /// <summary>
@@ -351,7 +351,7 @@ namespace Juice
             /// </summary>
             private static void DisableMap()
             {
-                GameObject root = null!;
+                GameObject root = null;
                 var mapType = AccessTools.TypeByName("Map");
                 if (mapType != null)
                 {
@@ -428,7 +428,7 @@ namespace Juice
             public static Component SafeGetLocalPlayerController()
             {
                 var pcType = AccessTools.TypeByName("PlayerController");
-                if (pcType == null) return null!;
+                if (pcType == null) return null;
                 var singletonField = AccessTools.Field(pcType, "instance") ?? AccessTools.Field(pcType, "Instance");
                 var singleton = singletonField?.GetValue(null) as Component;
                 if (singleton != null) return singleton;
@@ -673,11 +673,11 @@ namespace Juice
             public float wallThickness = 0.25f;
             public float corridorBias = 0.7f;
 
-            private bool[,] carved = null!;
+            private bool[,] carved = null;
             private Vector2Int startCell;
             private Vector2Int exitCell;
             private Vector2Int lastDir = Vector2Int.zero;
-            private System.Random rng = null!;
+            private System.Random rng = null;
 
             public int Width => width;
             public int Height => height;
@@ -869,7 +869,7 @@ namespace Juice
 
         internal class ExitTrigger : MonoBehaviour
         {
-            private Action onExit = null!;
+            private Action onExit = null;
             public void Setup(Action callback) => onExit = callback;
 
             /// <summary>
@@ -881,7 +881,7 @@ namespace Juice
                 var pcType = AccessTools.TypeByName("PlayerController");
                 if (pcType == null) return;
 
-                Component localController = null!;
+                Component localController = null;
                 var singletonField = AccessTools.Field(pcType, "instance") ?? AccessTools.Field(pcType, "Instance");
                 var singleton = singletonField?.GetValue(null) as Component;
                 if (singleton != null) localController = singleton;
@@ -891,7 +891,7 @@ namespace Juice
                     var singleton2 = singletonProp?.GetValue(null, null) as Component;
                     if (singleton2 != null) localController = singleton2;
                 }
-                if (localController == null) localController = (UnityEngine.Object.FindObjectOfType(pcType) as Component)!;
+                if (localController == null) localController = UnityEngine.Object.FindObjectOfType(pcType) as Component;
                 if (localController == null) return;
 
                 if (other.transform == localController.transform || other.transform.IsChildOf(localController.transform))
