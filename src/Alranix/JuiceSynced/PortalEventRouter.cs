@@ -255,7 +255,7 @@ namespace Alranix.JuiceSynced
                         case Ev.PortalDestroy:
                             {
                                 string id = payload as string;
-                                _LocalPlayCloseAndDestroyOffline(id);
+                                LocalPlayCloseAndDestroyOffline(id);
                             }
                             break;
 
@@ -436,7 +436,7 @@ namespace Alranix.JuiceSynced
             catch { }
         }
 
-        private static void _LocalPlayCloseAndDestroyOffline(string id)
+        private static void LocalPlayCloseAndDestroyOffline(string id)
         {
             try
             {
@@ -449,7 +449,7 @@ namespace Alranix.JuiceSynced
                         // Destroy waits for the close clip's length plus 0.05s, so the sound on
                         // the portal's own source is not cut off.
                         if (Juice.CursedHostRunner.Instance != null)
-                            Juice.CursedHostRunner.Instance.StartCoroutine(_DelayedDestroy(id, PortalAudioLoader.CloseClip.length + 0.05f));
+                            Juice.CursedHostRunner.Instance.StartCoroutine(DelayedDestroy(id, PortalAudioLoader.CloseClip.length + 0.05f));
                         else
                             UnityEngine.Object.Destroy(go);
                     }
@@ -462,7 +462,7 @@ namespace Alranix.JuiceSynced
             catch { }
         }
 
-        private static IEnumerator _DelayedDestroy(string id, float delay)
+        private static IEnumerator DelayedDestroy(string id, float delay)
         {
             yield return new WaitForSeconds(delay);
             LocalDestroy(id);
